@@ -124,7 +124,7 @@ public sealed class ImageSources(HttpClient client)
         {
             HttpRequestException h when h.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden =>
                 "Access denied (HTTP 401/403). The server does not allow this request.",
-            HttpRequestException h when h.StatusCode is HttpStatusCode.TooManyRequests =>
+            HttpRequestException h when h.StatusCode is (HttpStatusCode)429 =>
                 "Too many requests (HTTP 429). Wait and try again.",
             HttpRequestException h when h.StatusCode is { } s => $"The server returned HTTP {(int)s}.",
             HttpRequestException => "Could not connect to the server. Check your internet connection.",
