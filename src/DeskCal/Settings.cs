@@ -52,6 +52,7 @@ public sealed class Settings
         if (File.Exists(FilePath))
         {
             var saved = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? throw new InvalidDataException("Empty settings file.");
+            saved.UseNasa &= !saved.PrivateOnly;
             saved.PrivatePercent = saved.PrivateOnly ? 100 : Math.Clamp(saved.PrivatePercent, 0, 100);
             saved.PrivateOnly = false;
             saved.PicsumPercent = 100 - saved.PrivatePercent;

@@ -12,7 +12,7 @@ public class SettingsTests
         Directory.CreateDirectory(Settings.DataFolder);
         File.WriteAllText(Settings.FilePath, """{ "PrivateOnly": true, "PrivatePercent": 30, "PicsumPercent": 70, "NasaPercent": 5 }""");
         var s = Settings.Load();
-        Assert.Equal((false, 100, 0, 0), (s.PrivateOnly, s.PrivatePercent, s.PicsumPercent, s.NasaPercent));
+        Assert.Equal(("Private", false, 100, 0, 0), (ImageSources.Select(s, 0), s.PrivateOnly, s.PrivatePercent, s.PicsumPercent, s.NasaPercent));
         File.WriteAllText(Settings.FilePath, """{ "PrivatePercent": -20 }""");
         s = Settings.Load();
         Assert.Equal((0, 100), (s.PrivatePercent, s.PicsumPercent));
