@@ -101,13 +101,13 @@ public sealed class ImageSources(HttpClient client)
     static Bitmap Private(Settings s)
     {
         string[] ImageExtensions = [".jpg", ".jpeg", ".png", ".bmp", ".gif"];
-        var directory = new EnumerationOptions
+        var options = new EnumerationOptions
         {
             RecurseSubdirectories = s.IncludeSubfolders,
             IgnoreInaccessible = true,
             AttributesToSkip = FileAttributes.ReparsePoint
         };
-        var files = Directory.EnumerateFiles(s.PrivateFolder, "*", directory)
+        var files = Directory.EnumerateFiles(s.PrivateFolder, "*", options)
             .Where(f => ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())).ToArray();
         Random.Shared.Shuffle(files);
         foreach (var file in files)
