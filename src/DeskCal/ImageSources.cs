@@ -163,8 +163,7 @@ public sealed class ImageSources(HttpClient client)
                 request.Headers.Accept.ParseAdd("application/json");
                 using var response = await client.SendAsync(request);
                 response.EnsureSuccessStatusCode();
-                var body = await response.Content.ReadAsStringAsync();
-                using var json = JsonDocument.Parse(body);
+                using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
                 var data = ApodEntry(json.RootElement);
                 if (data.TryGetProperty("media_type", out var m) && m.ValueKind == JsonValueKind.String && m.GetString() == "video")
                     throw new IOException("The latest NASA APOD is a video. A fallback image will be used.");
