@@ -126,7 +126,7 @@ public sealed class ImageSources(HttpClient client)
                 "Access denied (HTTP 401/403). The server does not allow this request.",
             HttpRequestException h when h.StatusCode is (HttpStatusCode)429 =>
                 "Too many requests (HTTP 429). Wait and try again.",
-            HttpRequestException h when h.StatusCode is { } s => $"The server returned HTTP {(int)s}.",
+            HttpRequestException h when h.StatusCode is { } status => $"The server returned HTTP {(int)status}.",
             HttpRequestException => "Could not connect to the server. Check your internet connection.",
             TaskCanceledException => "The request timed out. Try again later.",
             JsonException => "The server returned an invalid API response.",
@@ -165,7 +165,7 @@ public sealed class ImageSources(HttpClient client)
                 response.EnsureSuccessStatusCode();
                 using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
                 var data = ApodEntry(json.RootElement);
-                if (data.TryGetProperty("media_type", out var m) && m.ValueKind == JsonValueKind.String && m.GetString() == "video")
+                if (data.TryGetProperty("media_type", out var media) && media.ValueKind == JsonValueKind.String && media.GetString() == "video")
                     throw new IOException("The latest NASA APOD is a video. A fallback image will be used.");
                 var url = ImageUrl(data) ?? throw new IOException("The NASA response has no supported direct image URL.");
                 var image = Decode(await client.GetByteArrayAsync(url), true);
